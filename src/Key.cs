@@ -963,7 +963,7 @@ namespace TelteRa.License
 						return "CORP2";
 					case Edition.LabWithZoo:
 						return "LABZOO";
-					case Edition.EvmeTix:
+					case Edition.RolandDGA:
 						return "OE1";
 					default:
 						return "Undefined";
@@ -998,7 +998,7 @@ namespace TelteRa.License
 					return "CR2";
 				case Edition.LabWithZoo:
 					return "LBZ";
-				case Edition.EvmeTix:
+				case Edition.RolandDGA:
 					return "OE1";
 				default:
 					return "Undefined";
