@@ -6,12 +6,12 @@ namespace TelteRa.License.Tests
 	// Sample keys from the key format's notes.
 	public class KeyTests
 	{
-		const string Impl6 = "RH60-U19Q-PFDM-UTA2-KR4C-KT18";
-		const string Impl4Seats = "RH50-K1M0-7YDM-U3R2-P1DC-2X18";
-		const string Impl5Eval = "RH50-P1LT-XC28-UA0L-81UC-KT18";
-		const string Impl6LabSeats = "RH70-U6WR-XM29-4WNE-PX4D-Q218";
-		const string Beta = "RH5B-K1LR-FFDM-U2FN-PP9C-M318";
-		const string Brazil = "BR20-JKRQ-FDDC-U29T-PV8C-G8K8";
+		internal const string Impl6 = "RH60-U19Q-PFDM-UTA2-KR4C-KT18";
+		internal const string Impl4Seats = "RH50-K1M0-7YDM-U3R2-P1DC-2X18";
+		internal const string Impl5Eval = "RH50-P1LT-XC28-UA0L-81UC-KT18";
+		internal const string Impl6LabSeats = "RH70-U6WR-XM29-4WNE-PX4D-Q218";
+		internal const string Beta = "RH5B-K1LR-FFDM-U2FN-PP9C-M318";
+		internal const string Brazil = "BR20-JKRQ-FDDC-U29T-PV8C-G8K8";
 
 		static Key NewKey()
 		{
