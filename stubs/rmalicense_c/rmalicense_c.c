@@ -164,13 +164,14 @@ static int read_bits(const uint8_t *bits, int start, int length)
 }
 
 /* Cleans and decodes a key string into *out; false where Key throws BadKeyException. */
-static bool decode(const wchar16 *s, cdkey *out)
+static bool decode(const char *s, cdkey *out)
 {
   cdkey k = { 0 };
   char body[256];
   size_t n = 0;
-  if (!narrow(s, k.key_string, sizeof k.key_string))
+  if (!s || strlen(s) >= sizeof k.key_string)
     return false;
+  strcpy(k.key_string, s);
   for (char *c = k.key_string; *c; c++) {
     *c = (*c >= 'a' && *c <= 'z') ? (char) (*c - 32) : *c;
     *c = *c == 'O' ? '0' : *c == 'I' ? '1' : *c == 'S' ? '5' : *c == 'Z' ? '2' : *c;
@@ -225,10 +226,19 @@ static bool decode(const wchar16 *s, cdkey *out)
   return true;
 }
 
+static bool decode_wide(const wchar16 *s, cdkey *out)
+{
+  char key[256];
+  return decode(narrow(s, key, sizeof key), out);
+}
+
+static int major_version(const cdkey *k) { return (int) k->version; }
+static int minor_version(const cdkey *k) { return (int) fmod(k->version * 10.0, 10.0); }
+
 static void serial_number(const cdkey *k, char *s, size_t size)
 {
   int flags = k->locked << 2 | k->upgrade << 1 | k->requires_validation;
-  int major = (int) k->version, minor = (int) fmod(k->version * 10.0, 10.0);
+  int major = major_version(k), minor = minor_version(k);
   size_t n;
   if (k->impl <= 5) {
     n = (size_t) snprintf(s, size, "%d-%d%d%d%d-%02d%02d-%d%02d-%07d-%05d", k->impl, k->product,
@@ -288,7 +298,7 @@ wchar16 *CRmaCdKey3_GetString(cdkey *k, int field)
     snprintf(s, sizeof s, "%d-%d-%d", k->product, (int) lround(k->version * 10), k->edition);
     return widen(s);
   case K_PRODUCT: /* only the version part, as the old library gave */
-    snprintf(s, sizeof s, "%d.%d", (int) k->version, (int) fmod(k->version * 10.0, 10.0));
+    snprintf(s, sizeof s, "%d.%d", major_version(k), minor_version(k));
     return widen(s);
   default: return NULL;
   }
@@ -296,16 +306,16 @@ wchar16 *CRmaCdKey3_GetString(cdkey *k, int field)
 
 bool CRmaCdKey3_SetString(cdkey *k, int field, const wchar16 *value)
 {
-  return field == K_KEY_STRING && decode(value, k);
+  return field == K_KEY_STRING && decode_wide(value, k);
 }
 
 int CRmaCdKey3_GetInt(cdkey *k, int field)
 {
   int limit, *p = key_int(k, field, &limit);
   if (field == K_MAJOR)
-    return (int) k->version;
+    return major_version(k);
   if (field == K_MINOR)
-    return (int) fmod(k->version * 10.0, 10.0);
+    return minor_version(k);
   return p ? *p : 0;
 }
 
@@ -374,13 +384,12 @@ static uint64_t code_hash(const char *body, uint64_t seconds)
 }
 
 /* Drops hyphens and spaces; false for anything but 16 letters, or nothing. */
-static bool normalize_code(const wchar16 *value, char code[17])
+static bool normalize_code(const char *s, char code[17])
 {
-  char s[64];
   size_t n = 0;
-  if (!narrow(value, s, sizeof s))
+  if (!s)
     return false;
-  for (char *c = s; *c; c++)
+  for (const char *c = s; *c; c++)
     if (*c != '-' && *c != ' ') {
       if (n == 16 || !strchr(letters, *c))
         return false;
@@ -388,6 +397,12 @@ static bool normalize_code(const wchar16 *value, char code[17])
     }
   code[n] = 0;
   return n == 0 || n == 16;
+}
+
+static bool normalize_code_wide(const wchar16 *value, char code[17])
+{
+  char s[64];
+  return normalize_code(narrow(value, s, sizeof s), code);
 }
 
 static uint64_t code_part(const char *code, int part)
@@ -442,7 +457,7 @@ wchar16 *CMirozoValidationCode_GetValidationCode(vcode *v) { return widen(v->cod
 bool CMirozoValidationCode_SetValidationCode(vcode *v, const wchar16 *value)
 {
   char code[17];
-  if (!normalize_code(value, code))
+  if (!normalize_code_wide(value, code))
     return false;
   strcpy(v->code, code);
   return true;
@@ -450,7 +465,7 @@ bool CMirozoValidationCode_SetValidationCode(vcode *v, const wchar16 *value)
 
 bool CMirozoValidationCode_SetCdKey(vcode *v, const wchar16 *key)
 {
-  return v->has_key = decode(key, &v->key);
+  return v->has_key = decode_wide(key, &v->key);
 }
 
 bool CMirozoValidationCode_SetValidationTolerance(vcode *v, int tolerance)
@@ -523,9 +538,8 @@ static void write_license(const license *l, wchar16 *result, int result_length)
 /* Reads a licence string back: 800 where a part is missing or malformed, 901 for its key. */
 static int read_license(license *l, const wchar16 *value)
 {
-  char s[512], *end, *part, *rest;
+  char s[512], *end, *part, *rest, *key = NULL;
   license read = { 0 };
-  wchar16 key[256], code[64];
   int found = 0;
   if (!narrow(value, s, sizeof s))
     return INVALID_LICENSE;
@@ -534,9 +548,8 @@ static int read_license(license *l, const wchar16 *value)
     if (!v)
       return INVALID_LICENSE;
     *v++ = 0;
-    if (!strcmp(part, "key") && strlen(v) < 256) {
-      for (size_t i = 0; i <= strlen(v); i++)
-        key[i] = (unsigned char) v[i];
+    if (!strcmp(part, "key")) {
+      key = v;
       found |= 1;
     } else if (!strcmp(part, "node")) {
       read.node_type = (int) strtol(v, &end, 10);
@@ -547,10 +560,8 @@ static int read_license(license *l, const wchar16 *value)
     } else if (!strcmp(part, "grace")) {
       read.grace_days = (int) strtol(v, &end, 10);
       found |= *v && !*end ? 8 : 0;
-    } else if (!strcmp(part, "code") && strlen(v) < 64) {
-      for (size_t i = 0; i <= strlen(v); i++)
-        code[i] = (unsigned char) v[i];
-      found |= normalize_code(code, read.code) ? 16 : 0;
+    } else if (!strcmp(part, "code")) {
+      found |= normalize_code(v, read.code) ? 16 : 0;
     } else if (!strcmp(part, "initiated")) {
       read.initiated = strtod(v, &end);
       found |= *v && !*end ? 32 : 0;
@@ -573,7 +584,7 @@ void CRmaLicense_Delete(license *l) { free(l); }
 
 int CRmaLicense_SetCdKey(license *l, const wchar16 *key)
 {
-  if (!decode(key, &l->key))
+  if (!decode_wide(key, &l->key))
     return INVALID_KEY;
   l->has_key = true;
   return SUCCESS;
@@ -583,7 +594,7 @@ int CRmaLicense_InstallToString(license *l, int node_type, const wchar16 *key, i
                                 wchar16 *result, int result_length)
 {
   cdkey k;
-  if (!decode(key, &k))
+  if (!decode_wide(key, &k))
     return INVALID_KEY;
   install(l, &k, node_type, grace_days);
   write_license(l, result, result_length);
@@ -596,7 +607,7 @@ bool CRmaLicense_InstallValidatedLicenseToString(license *l, int node_type, cons
 {
   cdkey k;
   char code[17];
-  if (!decode(key, &k) || !normalize_code(validation_code, code) || !code[0])
+  if (!decode_wide(key, &k) || !normalize_code_wide(validation_code, code) || !code[0])
     return false;
   double initiated = (double) code_part(code, 0) / 86400.0; /* the code's own date */
   if (check_code(&k, code, initiated, 0) != SUCCESS)
@@ -628,7 +639,7 @@ int CRmaLicense_SetString(license *l, int field, const wchar16 *value)
     return read_license(l, value);
   if (field != L_VALIDATION_CODE)
     return UNKNOWN_FAILURE;
-  if (!normalize_code(value, code))
+  if (!normalize_code_wide(value, code))
     return INVALID_CODE;
   status = check_code(l->has_key ? &l->key : NULL, code, l->initiated, 0);
   if (status == SUCCESS) {
