@@ -255,7 +255,7 @@ namespace TelteRa.License
 				m_fingerprint = value;
 				SyncImplementationVersion();
 				if (ImplementationVersion < 5)
-					Reserved = Math.Abs(m_fingerprint*m_fingerprint);
+					Reserved = m_fingerprint*m_fingerprint;
 			}
 		}
 
@@ -452,7 +452,7 @@ namespace TelteRa.License
 			m_fingerprint = Math.Abs((int) CRC.CRC32(guid))%65534;
 
 			if (ImplementationVersion < 5)
-				Reserved = Math.Abs(m_fingerprint*m_fingerprint);
+				Reserved = m_fingerprint*m_fingerprint;
 		}
 
 		private static bool IsImplementationVersionSupported(int implementationVersion)

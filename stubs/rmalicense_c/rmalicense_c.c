@@ -135,6 +135,12 @@ static int sync_implementation(const cdkey *k)
   return (k->method == FIXED_DATE && impl < 5) ? 5 : impl;
 }
 
+/* The Reserved that goes with a fingerprint: the low 12 bits of its square. */
+static int fingerprint_reserved(int fingerprint)
+{
+  return (int) (((unsigned) fingerprint * (unsigned) fingerprint) & 0xFFF);
+}
+
 /* Key.IsValid's checks. */
 static bool key_is_valid(const cdkey *k)
 {
@@ -151,8 +157,8 @@ static bool key_is_valid(const cdkey *k)
   if (k->sequence == 0 || k->sequence > 1048575 || k->fingerprint == 0 || k->fingerprint > 65534 ||
       k->vendor != 0)
     return false;
-  unsigned square = ((unsigned) k->fingerprint * (unsigned) k->fingerprint) & 0xFFF;
-  return (unsigned) (k->reserved & 0xFFF) == square || (k->impl >= 5 && k->reserved == 0);
+  return (k->reserved & 0xFFF) == fingerprint_reserved(k->fingerprint) ||
+         (k->impl >= 5 && k->reserved == 0);
 }
 
 static int read_bits(const uint8_t *bits, int start, int length)
@@ -327,6 +333,12 @@ bool CRmaCdKey3_SetInt(cdkey *k, int field, int value)
   if (!p || value < 0 || value >= limit || code == 6)
     return false;
   *p = value;
+  /* As Key's setters: these recompute the implementation version, and Fingerprint below
+     implementation 5 also sets Reserved. */
+  if (field == K_PRODUCT || field == K_EDITION || field == K_METHOD || field == K_FINGERPRINT)
+    k->impl = sync_implementation(k);
+  if (field == K_FINGERPRINT && k->impl < 5)
+    k->reserved = fingerprint_reserved(value);
   return true;
 }
 
@@ -337,9 +349,10 @@ double CRmaCdKey3_GetDouble(cdkey *k, int field)
 
 bool CRmaCdKey3_SetDouble(cdkey *k, int field, double value)
 {
-  if (field == K_VERSION && value >= 0 && value * 10 <= 127)
+  if (field == K_VERSION && value >= 0 && value * 10 <= 127) {
     k->version = value;
-  else if (field == K_EXPIRATION_DATE)
+    k->impl = sync_implementation(k);
+  } else if (field == K_EXPIRATION_DATE)
     k->expiration = value;
   else
     return false;

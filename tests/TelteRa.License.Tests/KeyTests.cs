@@ -67,6 +67,15 @@ namespace TelteRa.License.Tests
 			Assert.False(key.IsValid());
 		}
 
+		[Fact]
+		public void AcceptsAKeyBuiltThroughItsSettersWithALargeFingerprint()
+		{
+			var key = new Key { Product = Product.Rhino, Version = 5.0, Edition = Edition.NFR, Language = Language.Italian,
+				ExpirationMethod = ExpirationMethod.NeverExpires, SequenceNumber = 31337, Fingerprint = 65000, LicenseCount = 30 };
+			Assert.True(key.IsValid());
+			Assert.Equal("4-1500-0402-100-0031337-65000-30", key.SerialNumber);
+		}
+
 		[Theory]
 		[InlineData(Impl4Seats, "4-1507-0303-100-0000777-01000-10")]
 		[InlineData(Impl6, "6-1600-0101-1-12345-4321")]

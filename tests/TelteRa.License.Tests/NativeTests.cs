@@ -42,6 +42,16 @@ namespace TelteRa.License.Tests
     }
 
     [Fact]
+    public void NativeKeyBuiltThroughItsSettersAgreesWithKey()
+    {
+      var key = new NativeKey { Product = Product.Rhino, Version = 5.0, Edition = Edition.NFR, Language = Language.Italian,
+        ExpirationMethod = ExpirationMethod.NeverExpires, SequenceNumber = 31337, Fingerprint = 65000, LicenseCount = 30 };
+      Assert.Equal(4, key.ImplementationVersion);
+      Assert.True(key.IsValid());
+      Assert.Equal("4-1500-0402-100-0031337-65000-30", key.SerialNumber);
+    }
+
+    [Fact]
     public void NativeKeyRefusesAValueOutsideItsField()
     {
       var key = new NativeKey(Impl6);
