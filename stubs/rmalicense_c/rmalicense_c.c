@@ -225,7 +225,7 @@ static bool decode(const char *s, cdkey *out)
   if (k.impl < 6)
     k.days = 0;
   k.seats = (k.impl >= 4 && k.impl <= 6 && count_code <= 5) ? seat_counts[count_code] : 1;
-  k.expiration = oa_date(2006 + k.counter / 12, k.counter % 12 + 1, 1) + (k.impl >= 6 ? k.days : 0);
+  k.expiration = oa_date(2006 + k.counter / 12, k.counter % 12 + 1, 1) + k.days;
   if (!key_is_valid(&k))
     return false;
   *out = k;
