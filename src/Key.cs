@@ -48,9 +48,9 @@ namespace TelteRa.License
 			set
 			{
 				// The string is cleaned of look-alike letters first and stored with its hyphens;
-				// parsing then throws BadKeyException on any bad input, leaving the cleaned string
-				// stored.
-				m_license_string = CleanLicenseString(value, false);
+				// parsing then throws BadKeyException on any bad input, null included, leaving the
+				// cleaned string stored.
+				m_license_string = CleanLicenseString(value ?? "", false);
 
 				ParseLicenseString(m_license_string);
 			}
@@ -406,13 +406,15 @@ namespace TelteRa.License
 			RequiresValidation = false;
 			ExpirationCounter = 0;
 			ExpirationCounterDays = 0;
+			VendorId = 0;
 			Checksum = 0;
-			// ImplementationVersion has already been recomputed by the setters above, so this
-			// assignment goes through the rules for the recomputed version.
-			LicenseCount = 1;
+			// Set directly: the setter ignores the value for the implementation version 0 that the
+			// setters above leave.
+			m_license_count = 1;
 			SequenceNumber = 0;
 			Fingerprint = 0;
 			Reserved = 0;
+			m_license_string = null;
 		}
 
 		public bool CanUpgradeFromKey(Key previousKey)
@@ -784,10 +786,9 @@ namespace TelteRa.License
 			if (string.IsNullOrEmpty(m_license_string))
 				return null;
 
-			if (m_license_string.Contains("-"))
-				return m_license_string.Substring(4).Replace("-", "");
-
-			return m_license_string;
+			// The 20 letters without hyphens, spaces or the 4-letter prefix of a 24-letter key.
+			var s = m_license_string.Replace("-", "").Replace(" ", "");
+			return s.Length == 24 ? s.Substring(4) : s;
 		}
 
 		private string GetKeyString()
@@ -801,8 +802,7 @@ namespace TelteRa.License
 				throw new BadKeyException();
 
 			var binaryKey = new BinaryKey(0);
-			// Hyphens and spaces are stripped only here; the stored KeyString keeps them, which
-			// GetShortKeyString relies on.
+			// Hyphens and spaces are stripped only here; the stored KeyString keeps them.
 			licenseString = CleanLicenseString(licenseString, true);
 
 			// drop the product prefix

@@ -153,10 +153,10 @@ namespace TelteRa.License.Native
       get
       {
           // Built once from native on first read and cached. Later reads return the same object
-          // until the setter replaces it.
+          // until the setter replaces it with a code that the licence accepts.
           if (m_validation_code == null)
           {
-              var code = CRmaLicense_GetString(m_unmanaged_license, NativeField.ValidationCode);
+              var code = GetString(NativeField.ValidationCode);
               var date = GetDate(NativeField.ValidationInitiationDate);
               m_validation_code = new NativeValidationCode(code, date);
           }
@@ -164,7 +164,6 @@ namespace TelteRa.License.Native
       }
       set
       {
-          m_validation_code = value;
           if (m_unmanaged_license == IntPtr.Zero)
           {
               throw new UnmanagedObjectNotInitializedException( );
@@ -175,6 +174,7 @@ namespace TelteRa.License.Native
 
           if (status != ValidationStatus.Success)
               throw new ValidationException(status);
+          m_validation_code = value;
       }
     }
 

@@ -658,7 +658,8 @@ int CRmaLicense_SetString(license *l, int field, const wchar16 *value)
   if (status == SUCCESS) {
     strcpy(l->code, code);
     l->validated = true;
-  }
+  } else if (l->validated) /* a refused code leaves the accepted one its own date */
+    l->initiated = (double) code_part(l->code, 0) / 86400.0;
   return status;
 }
 

@@ -42,6 +42,7 @@ namespace TelteRa.License.Tests
 		}
 
 		[Theory]
+		[InlineData(null)]
 		[InlineData("")]
 		[InlineData("RH60-U19Q-PFDM-UTA2-KR4C-KT1")]
 		[InlineData("RH60-U19Q-PFDM-UTA2-KR4C-KT1!")]
@@ -102,6 +103,14 @@ namespace TelteRa.License.Tests
 			Assert.Equal("JKRQFDDCU29TPV8CG8K8", key.ShortKeyString);
 		}
 
+		[Theory]
+		[InlineData("rh60u19qpfdmuta2kr4ckt18")]
+		[InlineData("U19Q-PFDM-UTA2-KR4C-KT18")]
+		public void GivesTheShortKeyStringOfAKeyWithoutHyphensOrPrefix(string s)
+		{
+			Assert.Equal("U19QPFDMUTA2KR4CKT18", new Key(s).ShortKeyString);
+		}
+
 		[Fact]
 		public void ComputesTheExpirationDate()
 		{
@@ -143,9 +152,22 @@ namespace TelteRa.License.Tests
 		[Fact]
 		public void ResetLeavesAKeyThatIsNotValid()
 		{
-			var key = new Key(Impl6);
+			var key = new Key(Impl6LabSeats);
 			key.Reset();
+			Assert.Null(key.KeyString);
+			Assert.Equal(1, key.LicenseCount);
 			Assert.False(key.IsValid());
+
+			// A refused key with vendor bits set, then a key built through the setters.
+			Assert.Throws<BadKeyException>(() => key.KeyString = "RH60-U19Q-PFDM-UTA2-KR4E-KT18");
+			key.Reset();
+			key.Product = Product.Rhino;
+			key.Version = 6.0;
+			key.Edition = Edition.Commercial;
+			key.Language = Language.English;
+			key.ExpirationMethod = ExpirationMethod.NeverExpires;
+			key.SequenceNumber = 1;
+			Assert.True(key.IsValid());
 		}
 	}
 }

@@ -109,8 +109,11 @@ namespace TelteRa.License.Tests
       Assert.Equal(ValidationStatus.InvalidHash,
         Assert.Throws<ValidationException>(() => license.ValidationCode = new NativeValidationCode(otherCode, Date)).ValidationStatus);
       Assert.False(license.HasBeenValidated);
+      Assert.Equal("", license.ValidationCode.ValidationCodeString);
       license.ValidationCode = new NativeValidationCode(code, Date);
       Assert.True(license.HasBeenValidated);
+      Assert.True(new NativeLicense(license.LicenseString).HasBeenValidated);
+      Assert.Throws<ValidationException>(() => license.ValidationCode = new NativeValidationCode(otherCode, Date.AddHours(1)));
       Assert.True(new NativeLicense(license.LicenseString).HasBeenValidated);
 
       Assert.Throws<ArgumentException>(() => new NativeLicense().InstallValidatedLicenseToString(NodeType.StandAlone, key, otherCode, 30));
@@ -119,11 +122,20 @@ namespace TelteRa.License.Tests
     }
 
     [Fact]
+    public void LicenseThrowsOnceDisposed()
+    {
+      var license = new NativeLicense();
+      license.Dispose();
+      Assert.Throws<UnmanagedObjectNotInitializedException>(() => license.ValidationCode);
+    }
+
+    [Fact]
     public void ValidationCodeChecksTheKey()
     {
       var key = new Key(Impl6);
       var code = new NativeValidationCode();
-      code.ComputeValidationCode(Date, key, TimeSpan.FromHours(1));
+      var computed = code.ComputeValidationCode(Date, key, TimeSpan.FromHours(1));
+      Assert.Equal(computed, new NativeValidationCode().ComputeValidationCode(Date, new Key("U19Q-PFDM-UTA2-KR4C-KT18"), TimeSpan.FromHours(1)));
       code.ValidationInitiationDate = Date;
       Assert.Matches("^[0-9A-Z]{4}-[0-9A-Z]{4}-[0-9A-Z]{4}-[0-9A-Z]{4}$", code.ValidationCodeString);
       Assert.Equal(ValidationStatus.Success, code.IsValid(key));
