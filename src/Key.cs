@@ -787,7 +787,7 @@ namespace TelteRa.License
 				return null;
 
 			// The 20 letters without hyphens, spaces or the 4-letter prefix of a 24-letter key.
-			var s = m_license_string.Replace("-", "").Replace(" ", "");
+			var s = CleanLicenseString(m_license_string, true);
 			return s.Length == 24 ? s.Substring(4) : s;
 		}
 

@@ -426,6 +426,9 @@ static uint64_t code_part(const char *code, int part)
   return value;
 }
 
+/* The date a code holds, in whole seconds. */
+static double code_date(const char *code) { return (double) code_part(code, 0) / 86400.0; }
+
 /* Checks a code against a key and an initiation date, the tolerance in seconds. */
 static int check_code(const cdkey *key, const char *code, double initiated, int64_t tolerance)
 {
@@ -622,7 +625,7 @@ bool CRmaLicense_InstallValidatedLicenseToString(license *l, int node_type, cons
   char code[17];
   if (!decode_wide(key, &k) || !normalize_code_wide(validation_code, code) || !code[0])
     return false;
-  double initiated = (double) code_part(code, 0) / 86400.0; /* the code's own date */
+  double initiated = code_date(code);
   if (check_code(&k, code, initiated, 0) != SUCCESS)
     return false;
   install(l, &k, node_type, grace_days);
@@ -659,7 +662,7 @@ int CRmaLicense_SetString(license *l, int field, const wchar16 *value)
     strcpy(l->code, code);
     l->validated = true;
   } else if (l->validated) /* a refused code leaves the accepted one its own date */
-    l->initiated = (double) code_part(l->code, 0) / 86400.0;
+    l->initiated = code_date(l->code);
   return status;
 }
 

@@ -7,6 +7,7 @@ namespace TelteRa.License.Tests
 	public class KeyTests
 	{
 		internal const string Impl6 = "RH60-U19Q-PFDM-UTA2-KR4C-KT18";
+		internal const string Impl6WithoutPrefix = "U19Q-PFDM-UTA2-KR4C-KT18";
 		internal const string Impl4Seats = "RH50-K1M0-7YDM-U3R2-P1DC-2X18";
 		internal const string Impl5Eval = "RH50-P1LT-XC28-UA0L-81UC-KT18";
 		internal const string Impl6LabSeats = "RH70-U6WR-XM29-4WNE-PX4D-Q218";
@@ -105,7 +106,7 @@ namespace TelteRa.License.Tests
 
 		[Theory]
 		[InlineData("rh60u19qpfdmuta2kr4ckt18")]
-		[InlineData("U19Q-PFDM-UTA2-KR4C-KT18")]
+		[InlineData(Impl6WithoutPrefix)]
 		public void GivesTheShortKeyStringOfAKeyWithoutHyphensOrPrefix(string s)
 		{
 			Assert.Equal("U19QPFDMUTA2KR4CKT18", new Key(s).ShortKeyString);

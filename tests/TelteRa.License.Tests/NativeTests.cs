@@ -135,7 +135,7 @@ namespace TelteRa.License.Tests
       var key = new Key(Impl6);
       var code = new NativeValidationCode();
       var computed = code.ComputeValidationCode(Date, key, TimeSpan.FromHours(1));
-      Assert.Equal(computed, new NativeValidationCode().ComputeValidationCode(Date, new Key("U19Q-PFDM-UTA2-KR4C-KT18"), TimeSpan.FromHours(1)));
+      Assert.Equal(computed, new NativeValidationCode().ComputeValidationCode(Date, new Key(Impl6WithoutPrefix), TimeSpan.FromHours(1)));
       code.ValidationInitiationDate = Date;
       Assert.Matches("^[0-9A-Z]{4}-[0-9A-Z]{4}-[0-9A-Z]{4}-[0-9A-Z]{4}$", code.ValidationCodeString);
       Assert.Equal(ValidationStatus.Success, code.IsValid(key));
