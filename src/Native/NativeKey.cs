@@ -21,7 +21,7 @@ namespace TelteRa.License.Native
     /// </summary>
     [DllImport("C:\\dev\\rhino\\6\\trunk\\src4\\ProductLicenseSystem\\rmalicense_c\\Debug\\rmalicense_c.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
-    private static extern bool CRmaCdKey3_IsValid(IntPtr managedKey);
+    private static extern bool CRmaCdKey3_IsValid(IntPtr unmanagedKey);
     #endregion
 
     #region NativeField enum
@@ -64,37 +64,37 @@ namespace TelteRa.License.Native
     /// </summary>
     [DllImport("C:\\dev\\rhino\\6\\trunk\\src4\\ProductLicenseSystem\\rmalicense_c\\Debug\\rmalicense_c.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.LPWStr)]
-    private static extern string CRmaCdKey3_GetString(IntPtr managedKey, NativeField nativeField);
+    private static extern string CRmaCdKey3_GetString(IntPtr unmanagedKey, NativeField nativeField);
     /// <summary>
     /// All native setters report rejection by returning false. The Set* helpers below turn that
     /// into ArgumentOutOfRangeException.
     /// </summary>
     [DllImport("C:\\dev\\rhino\\6\\trunk\\src4\\ProductLicenseSystem\\rmalicense_c\\Debug\\rmalicense_c.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
-    private static extern bool CRmaCdKey3_SetString(IntPtr managedKey, NativeField nativeField, 
+    private static extern bool CRmaCdKey3_SetString(IntPtr unmanagedKey, NativeField nativeField, 
       [MarshalAs(UnmanagedType.LPWStr)] string value);
 
     [DllImport("C:\\dev\\rhino\\6\\trunk\\src4\\ProductLicenseSystem\\rmalicense_c\\Debug\\rmalicense_c.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int CRmaCdKey3_GetInt(IntPtr managedKey, NativeField nativeField);
+    private static extern int CRmaCdKey3_GetInt(IntPtr unmanagedKey, NativeField nativeField);
     [DllImport("C:\\dev\\rhino\\6\\trunk\\src4\\ProductLicenseSystem\\rmalicense_c\\Debug\\rmalicense_c.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
-    private static extern bool CRmaCdKey3_SetInt(IntPtr managedKey, NativeField nativeField, int value);
+    private static extern bool CRmaCdKey3_SetInt(IntPtr unmanagedKey, NativeField nativeField, int value);
 
     [DllImport("C:\\dev\\rhino\\6\\trunk\\src4\\ProductLicenseSystem\\rmalicense_c\\Debug\\rmalicense_c.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-    private static extern double CRmaCdKey3_GetDouble(IntPtr managedKey, NativeField nativeField);
+    private static extern double CRmaCdKey3_GetDouble(IntPtr unmanagedKey, NativeField nativeField);
     [DllImport("C:\\dev\\rhino\\6\\trunk\\src4\\ProductLicenseSystem\\rmalicense_c\\Debug\\rmalicense_c.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
-    private static extern bool CRmaCdKey3_SetDouble(IntPtr managedKey, NativeField nativeField, double value);
+    private static extern bool CRmaCdKey3_SetDouble(IntPtr unmanagedKey, NativeField nativeField, double value);
 
     [DllImport("C:\\dev\\rhino\\6\\trunk\\src4\\ProductLicenseSystem\\rmalicense_c\\Debug\\rmalicense_c.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
-    private static extern bool CRmaCdKey3_GetBool(IntPtr managedKey, NativeField nativeField);
+    private static extern bool CRmaCdKey3_GetBool(IntPtr unmanagedKey, NativeField nativeField);
     [DllImport("C:\\dev\\rhino\\6\\trunk\\src4\\ProductLicenseSystem\\rmalicense_c\\Debug\\rmalicense_c.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
-    private static extern bool CRmaCdKey3_SetBool(IntPtr managedKey, NativeField nativeField, bool value);
+    private static extern bool CRmaCdKey3_SetBool(IntPtr unmanagedKey, NativeField nativeField, bool value);
 
     [DllImport("C:\\dev\\rhino\\6\\trunk\\src4\\ProductLicenseSystem\\rmalicense_c\\Debug\\rmalicense_c.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-    private static extern void CRmaCdKey3_Reset(IntPtr managedKey);
+    private static extern void CRmaCdKey3_Reset(IntPtr unmanagedKey);
     #endregion
 
     IntPtr m_unmanaged_key = IntPtr.Zero;
