@@ -133,7 +133,7 @@ namespace TelteRa.License.Native
         /// Dispose, then finds zero and deletes nothing. Later property access throws instead of
         /// using the freed object.
         /// </summary>
-        private void Dispose(bool isGarbageCollecting)
+        private void Dispose(bool disposing)
         {
             if (m_unmanaged_key != IntPtr.Zero)
             {

@@ -108,7 +108,7 @@ namespace TelteRa.License.Native
       Dispose(true);
     }
 
-    private void Dispose(bool bGarbageCollecting)
+    private void Dispose(bool disposing)
     {
       // The early return keeps a second Dispose, or the finalizer after Dispose, from deleting
       // twice.

@@ -98,7 +98,7 @@ namespace TelteRa.License.Native
     /// Clearing the handle after the delete makes a second Dispose, or the finalizer after Dispose,
     /// a no-op rather than a second delete.
     /// </summary>
-    private void Dispose(bool isGarbageCollecting)
+    private void Dispose(bool disposing)
     {
       if (m_vc != IntPtr.Zero)
       {
