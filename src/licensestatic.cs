@@ -1,6 +1,4 @@
 using System;
-using System.Security.Authentication.ExtendedProtection;
-using System.Runtime.InteropServices;
 
 /// <summary>
 /// Build-wide constants. Everything here except the GUIDs and RegistryRoot is a compile-time const,
