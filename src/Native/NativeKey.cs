@@ -25,7 +25,7 @@ namespace TelteRa.License.Native
     #endregion
 
     #region NativeField enum
-    // This enum must match a similar one in rmalicense_c\\ rmalicense_c.h or else very bad things will happen... and
+    // This enum must match a similar one in rmalicense_c\rmalicense_c.h or else very bad things will happen... and
     // no you won't be warned that something isn't matching.
     enum NativeField
     {

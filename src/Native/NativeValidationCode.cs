@@ -6,12 +6,12 @@ namespace TelteRa.License.Native
 {
   public class NativeValidationCode : IValidationCode, IDisposable
   {
-    #region other methods
+    #region native module
 
     const string _LICENSE_MODULE_ = @"C:\dev\rhino\6\trunk\src4\ProductLicenseSystem\rmalicense_c\Debug\rmalicense_c.dll"; 
 
  
-    #endregion Construction and Destruction
+    #endregion
 
     #region types and declarations
 
