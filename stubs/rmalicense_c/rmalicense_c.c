@@ -426,7 +426,7 @@ static uint64_t code_part(const char *code, int part)
   return value;
 }
 
-/* The date a code holds, in whole seconds. */
+/* The date a code holds: its first part counts whole seconds; this gives it back in days, as an OA date. */
 static double code_date(const char *code) { return (double) code_part(code, 0) / 86400.0; }
 
 /* Checks a code against a key and an initiation date, the tolerance in seconds. */
